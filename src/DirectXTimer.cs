@@ -1,0 +1,13 @@
+namespace Echtzeitgrafik
+{
+    public enum DirectXTimer
+    {
+        Reset = 0,
+        Start,
+        Stop,
+        Advance,
+        GetAbsoluteTime,
+        GetApplicationTime,
+        GetElapsedTime,
+    };
+}
