@@ -217,6 +217,7 @@ namespace Echtzeitgrafik
 
         private void DX_Form_Resize(object sender, EventArgs e)
         {
+            if (scene == null) return; // Mono resizes the form in Show, before the scene exists
             scene.width = Width;
             scene.height = Height;
         }

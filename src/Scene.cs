@@ -191,7 +191,6 @@ namespace Echtzeitgrafik
 
             renderToShadowMap = new RenderToSurface(dev, shadowMapSize, shadowMapSize, Format.X8R8G8B8, true, DepthFormat.D16);
 
-            shadowMap = new Microsoft.DirectX.Direct3D.Texture(dev, shadowMapSize, shadowMapSize, 1, Usage.DepthStencil, (Format)(MakeFourCC('D', 'F', '1', '6')), Pool.Default);
             shadowMapSurface = shadowMap.GetSurfaceLevel(0);
 
             renderToScreenBuffer = new RenderToSurface(dev, width, height, Format.A8R8G8B8, true, DepthFormat.D16);
