@@ -227,10 +227,12 @@ namespace Echtzeitgrafik
             // Working on a clone of the current presentation parameters carries every other
             // setting over, including the depth buffer; only the mode and back-buffer size change,
             // so windowed becomes 1024x768 fullscreen and fullscreen returns to 800x600 windowed.
+            // Fullscreen also needs a back-buffer format, which windowed mode leaves unknown.
             var d3dpp = (PresentParameters) device.PresentationParameters.Clone();
             if (d3dpp.Windowed)
             {
                 d3dpp.Windowed = false;
+                d3dpp.BackBufferFormat = Format.X8R8G8B8;
                 d3dpp.BackBufferWidth = 1024;
                 d3dpp.BackBufferHeight = 768;
             }

@@ -143,10 +143,11 @@ namespace Echtzeitgrafik
             if ((meshData.Mesh.VertexFormat & VertexFormats.Normal) == 0)
             {
                 // Cloning with the Normal flag added makes room for normals, which ComputeNormals
-                // then fills; the clone replaces the loaded mesh in meshData.
+                // then fills; the clone replaces the loaded mesh in meshData, which is released.
                 var m = meshData.Mesh.Clone(meshData.Mesh.Options.Value,
                     meshData.Mesh.VertexFormat | VertexFormats.Normal,
                     meshOwner);
+                meshData.Mesh.Dispose();
                 meshData.Mesh = m;
 
                 // update meshData.Mesh
@@ -199,11 +200,13 @@ namespace Echtzeitgrafik
             BoneCombination[] bones;
 
             var md = mesh.MeshData;
+            var unblended = md.Mesh;
             // update meshData.Mesh
             md.Mesh = mesh.SkinInformation.ConvertToBlendedMesh(md.Mesh,
                 MeshFlags.Managed | MeshFlags.OptimizeVertexCache,
                 mesh.GetAdjacencyStream(),
                 out maxInfluencesResult, out bones);
+            unblended.Dispose();
             mesh.NumberInfluences = maxInfluencesResult;
             mesh.SetBones(bones);
             mesh.NumberAttributes = bones.Length;

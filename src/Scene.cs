@@ -245,7 +245,7 @@ namespace Echtzeitgrafik
             renderToShadowMap.BeginScene(colorSurface, oldViewport);
             Surface oldSurface = device.DepthStencilSurface;
             device.DepthStencilSurface = shadowMapSurface;
-            device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.CornflowerBlue, 100.0f, 0);
+            device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.CornflowerBlue, 1.0f, 0);
 
             device.RenderState.ColorWriteEnable = 0;
             device.RenderState.CullMode = Cull.CounterClockwise;
@@ -769,6 +769,7 @@ namespace Echtzeitgrafik
                 //alternative for the main world: not relevant, but nice to have
                 viewMatrix = Matrix.LookAtLH(new Vector3(0, 0, 1000f), new Vector3(), new Vector3(0, 1.0f, 0));
                 projMatrix = Matrix.PerspectiveFovLH((float)Math.PI / 4.0f, ((float)this.width) / ((float)this.height), 1, 10000);
+                viewProjMatrix = viewMatrix * projMatrix;
                 device.RenderState.CullMode = Cull.None; //blend all surfaces visible, not necessarily what you want
             }
             device.Lights[0].Direction = lightDirection; //update light vector

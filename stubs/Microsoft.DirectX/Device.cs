@@ -3,7 +3,8 @@
  * Windows. No renderer is rebuilt: the device, its states, textures and render targets keep what
  * they are given and draw nothing. Manager describes one adapter with vertex and pixel shader 2.0,
  * 4 vertex blend matrices, hardware transform and light, pure device, and depth-stencil textures in
- * D24X8 only; a texture in a format it lacks is refused, as Direct3D refuses it.
+ * D24X8 only; a texture in a format it lacks, or a fullscreen Reset with no back-buffer format, is
+ * refused, as Direct3D refuses it.
  */
 using System;
 using System.Drawing;
@@ -21,7 +22,7 @@ namespace Microsoft.DirectX.Direct3D
 
     public enum SwapEffect { Discard = 1 }
 
-    public enum Format { A8R8G8B8 = 21, X8R8G8B8 = 22, D24X8 = 77 }
+    public enum Format { Unknown = 0, A8R8G8B8 = 21, X8R8G8B8 = 22, D24X8 = 77 }
 
     [Flags]
     public enum Usage { RenderTarget = 1, DepthStencil = 2 }
@@ -94,6 +95,7 @@ namespace Microsoft.DirectX.Direct3D
         public DepthFormat AutoDepthStencilFormat;
         public bool EnableAutoDepthStencil;
         public SwapEffect SwapEffect;
+        public Format BackBufferFormat;
         public int BackBufferWidth;
         public int BackBufferHeight;
 
@@ -159,6 +161,8 @@ namespace Microsoft.DirectX.Direct3D
 
         public void Reset(params PresentParameters[] presentationParameters)
         {
+            if (!presentationParameters[0].Windowed && presentationParameters[0].BackBufferFormat == Format.Unknown)
+                throw new InvalidOperationException("A fullscreen back buffer needs a format");
             PresentationParameters = presentationParameters[0];
             DeviceReset?.Invoke(this, EventArgs.Empty);
         }

@@ -183,6 +183,7 @@ namespace Echtzeitgrafik.Tests
 
                 Call(form, "OnDoubleClick", EventArgs.Empty);
                 Assert.False(device.PresentationParameters.Windowed);
+                Assert.Equal(Format.X8R8G8B8, device.PresentationParameters.BackBufferFormat);
                 Assert.Equal(1024, device.PresentationParameters.BackBufferWidth);
                 Assert.Equal(768, device.PresentationParameters.BackBufferHeight);
                 Assert.NotSame(hdr, Get<Texture>(scene, "hdrTexture"));
