@@ -170,7 +170,7 @@ namespace Echtzeitgrafik
             if (!Manager.CheckDeviceFormat(adapter, DeviceType.Hardware, Format.X8R8G8B8, Usage.DepthStencil,
                     ResourceType.Textures, Format.D24X8) &&
                 !Manager.CheckDeviceFormat(adapter, DeviceType.Hardware, Format.X8R8G8B8, Usage.DepthStencil,
-                    ResourceType.Textures, (Format)Scene.MakeFourCC(68, 70, 49, 54)))
+                    ResourceType.Textures, (Format)Scene.MakeFourCC('D', 'F', '1', '6')))
             {
                 MessageBox.Show("Your graphics card must support Hardware Shadow Mapping to run this demo");
                 return false;
@@ -243,7 +243,7 @@ namespace Echtzeitgrafik
                 d3dpp.BackBufferHeight = 600;
             }
 
-            device.Reset(new[] {d3dpp});
+            device.Reset(d3dpp);
         }
 
         private void DX_Form_MouseUp(object sender, MouseEventArgs e)
