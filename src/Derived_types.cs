@@ -134,8 +134,6 @@ namespace Echtzeitgrafik
             var mesh = new MeshContainerDerived();
             mesh.Name = name;
 
-            var faces = meshData.Mesh.NumberFaces;
-
             // A clone is made on the same device that owns the loaded mesh.
             var meshOwner = meshData.Mesh.Device;
 

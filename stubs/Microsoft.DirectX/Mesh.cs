@@ -47,7 +47,6 @@ namespace Microsoft.DirectX.Direct3D
         public Device Device { get; }
         public MeshOptions Options { get; }
         public VertexFormats VertexFormat { get; }
-        public int NumberFaces => Attributes.Length;
 
         /// <summary>A regular polygon of the given edge length in the xy plane, as a fan of triangles round its centre.</summary>
         public static Mesh Polygon(Device device, float length, int sides)
