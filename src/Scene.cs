@@ -761,14 +761,14 @@ namespace Echtzeitgrafik
 
                 device.Transform.View = Matrix.LookAtRH(camPos, camInterest, new Vector3(0.0f, 1.0f, 0.0f));
                 this.viewMatrix = Matrix.LookAtRH(camPos, camInterest, new Vector3(0.0f, 1.0f, 0.0f));
-                this.projMatrix = Matrix.PerspectiveFovRH((float)Math.PI / 2, (float)width / (float)height, 1.0f, 10000.0f);
+                this.projMatrix = Matrix.PerspectiveFovRH((float)Math.PI / 2, (float)width / height, 1.0f, 10000.0f);
                 this.viewProjMatrix = viewMatrix * projMatrix;
             }
             else
             {
                 //alternative for the main world: not relevant, but nice to have
                 viewMatrix = Matrix.LookAtLH(new Vector3(0, 0, 1000f), new Vector3(), new Vector3(0, 1.0f, 0));
-                projMatrix = Matrix.PerspectiveFovLH((float)Math.PI / 4.0f, ((float)this.width) / ((float)this.height), 1, 10000);
+                projMatrix = Matrix.PerspectiveFovLH((float)Math.PI / 4.0f, (float)this.width / this.height, 1, 10000);
                 viewProjMatrix = viewMatrix * projMatrix;
                 device.RenderState.CullMode = Cull.None; //blend all surfaces visible, not necessarily what you want
             }
@@ -781,8 +781,8 @@ namespace Echtzeitgrafik
             rayleighCoeff = rayleigh * rayleighColor * (lightDirection.Y + 1.0f) * 0.5f;
             mieCoeff = mie * mieColor * (float)Math.Pow(1 - lightDirection.Y, 2);
             rayleighCoeff2 = rayleigh * rayleighColor * (lightDirection.Y + 0.2f) * 10000.0f;
-            lightColor = lerp(mieColor, new Vector4(0.9f, 0.9f, 1.0f, 1), lightDirection.Y) * (float)Math.Max(0, (lightDirection.Y + 0.2f)) * 3;
-            skyColor = new Vector4(0.8f, 0.8f, 0.8f, 1) * (float)Math.Max(0, (lightDirection.Y + 1.0f) * 0.5f) * 1;
+            lightColor = lerp(mieColor, new Vector4(0.9f, 0.9f, 1.0f, 1), lightDirection.Y) * Math.Max(0, lightDirection.Y + 0.2f) * 3;
+            skyColor = new Vector4(0.8f, 0.8f, 0.8f, 1) * Math.Max(0, (lightDirection.Y + 1.0f) * 0.5f);
         }
 
         //update the matrix for a single frame
@@ -1045,8 +1045,8 @@ namespace Echtzeitgrafik
         private Matrix MakeTextureProjectionMatrix(float texWidth, float texHeight)
         {
             //return the complete texturematrix for given parameters
-            float xOffset = 0.5f + (0.5f / (float)texWidth);
-            float yOffset = 0.5f + (0.5f / (float)texHeight);
+            float xOffset = 0.5f + (0.5f / texWidth);
+            float yOffset = 0.5f + (0.5f / texHeight);
 
             Matrix matrix = new Matrix();
 

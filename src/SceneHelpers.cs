@@ -34,7 +34,7 @@ namespace Echtzeitgrafik
             rayleighColor = new Vector4(0.3f, 0.5f, 1.0f, 1.0f);
             mieColor = new Vector4(1.0f, 0.6f, 0.3f, 1.0f);
             fogDensity = 0.002f;
-            groundColor = new Vector4(0.4f, 0.35f, 0.3f, 1.0f) * (float)Math.Max(0, lightDirection.Y + 0.2f);
+            groundColor = new Vector4(0.4f, 0.35f, 0.3f, 1.0f) * Math.Max(0, lightDirection.Y + 0.2f);
         }
 
         //offsets of the 4x4 shadow-map samples for the percentage closer filtering, centred on the texel
