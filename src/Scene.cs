@@ -236,13 +236,13 @@ namespace Echtzeitgrafik
 
         public void DrawScene() //Drawing the Scene
         {
-            Viewport oldViewport = new Viewport(); //set aufbauen
-            oldViewport.Width = shadowMapSize;
-            oldViewport.Height = shadowMapSize;
-            oldViewport.MaxZ = 1.0f;
+            Viewport viewport = new Viewport(); //set aufbauen
+            viewport.Width = shadowMapSize;
+            viewport.Height = shadowMapSize;
+            viewport.MaxZ = 1.0f;
 
             //draw the shadow-texture
-            renderToShadowMap.BeginScene(colorSurface, oldViewport);
+            renderToShadowMap.BeginScene(colorSurface, viewport);
             Surface oldSurface = device.DepthStencilSurface;
             device.DepthStencilSurface = shadowMapSurface;
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.CornflowerBlue, 1.0f, 0);
@@ -256,10 +256,10 @@ namespace Echtzeitgrafik
             DrawFrame((FrameDerived)rootFrame.FrameHierarchy);
             renderToShadowMap.EndScene(Filter.None);
 
-            oldViewport = new Viewport(); //set aufbauen
-            oldViewport.Width = this.width;
-            oldViewport.Height = this.height;
-            oldViewport.MaxZ = 1.0f;
+            viewport = new Viewport(); //set aufbauen
+            viewport.Width = this.width;
+            viewport.Height = this.height;
+            viewport.MaxZ = 1.0f;
             device.DepthStencilSurface = oldSurface;
 
             device.RenderState.ColorWriteEnable = ColorWriteEnable.RedGreenBlueAlpha;
@@ -267,7 +267,7 @@ namespace Echtzeitgrafik
             device.RenderState.SlopeScaleDepthBias = 0.0f;
 
             //draw the scene into an 8bit-texture (shadowBuffer)
-            renderToScreenBuffer.BeginScene(shadowSurface, oldViewport);
+            renderToScreenBuffer.BeginScene(shadowSurface, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             currentPassType = PassType.Shadowing;
@@ -277,7 +277,7 @@ namespace Echtzeitgrafik
 
 
             //draw the surface into another (hdr-)texture
-            renderToScreenBuffer.BeginScene(hdrSurface, oldViewport);
+            renderToScreenBuffer.BeginScene(hdrSurface, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Red, 1.0f, 0);
 
             currentPassType = PassType.Surface;
@@ -345,10 +345,10 @@ namespace Echtzeitgrafik
         //streak filter on the bright parts, in four diagonal directions with three passes each
         private void postProcessStreak()
         {
-            Viewport oldViewport = new Viewport();
-            oldViewport.Width = width / 4;
-            oldViewport.Height = height / 4;
-            oldViewport.MaxZ = 1.0f;
+            Viewport viewport = new Viewport();
+            viewport.Width = width / 4;
+            viewport.Height = height / 4;
+            viewport.MaxZ = 1.0f;
 
             EffectHandle eh = streakEffect.GetParameter(null, "textureMatrix");
             streakEffect.SetValue(eh, screenQuarterTextureMatrix);
@@ -367,7 +367,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(streakSurface1, oldViewport);
+            renderToQuarterScreen.BeginScene(streakSurface1, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -391,7 +391,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(tempSurface, oldViewport);
+            renderToQuarterScreen.BeginScene(tempSurface, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -415,7 +415,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(streakSurface1, oldViewport);
+            renderToQuarterScreen.BeginScene(streakSurface1, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -441,7 +441,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(streakSurface2, oldViewport);
+            renderToQuarterScreen.BeginScene(streakSurface2, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -465,7 +465,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(tempSurface, oldViewport);
+            renderToQuarterScreen.BeginScene(tempSurface, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -489,7 +489,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(streakSurface2, oldViewport);
+            renderToQuarterScreen.BeginScene(streakSurface2, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -515,7 +515,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(streakSurface3, oldViewport);
+            renderToQuarterScreen.BeginScene(streakSurface3, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -539,7 +539,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(tempSurface, oldViewport);
+            renderToQuarterScreen.BeginScene(tempSurface, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -563,7 +563,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(streakSurface3, oldViewport);
+            renderToQuarterScreen.BeginScene(streakSurface3, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -589,7 +589,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(streakSurface4, oldViewport);
+            renderToQuarterScreen.BeginScene(streakSurface4, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -613,7 +613,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(tempSurface, oldViewport);
+            renderToQuarterScreen.BeginScene(tempSurface, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -637,7 +637,7 @@ namespace Echtzeitgrafik
             eh = streakEffect.GetParameter(null, "sampleWeights");
             streakEffect.SetValue(eh, sampleWeights);
 
-            renderToQuarterScreen.BeginScene(streakSurface4, oldViewport);
+            renderToQuarterScreen.BeginScene(streakSurface4, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             streakEffect.Begin(0);
@@ -654,10 +654,10 @@ namespace Echtzeitgrafik
         //filter to allow only bright parts in the picture
         private void postProcessHighPass()
         {
-            Viewport oldViewport = new Viewport(); //what a beautiful Viewport
-            oldViewport.Width = width/4;
-            oldViewport.Height = height/4;
-            oldViewport.MaxZ = 1.0f;
+            Viewport viewport = new Viewport(); //what a beautiful Viewport
+            viewport.Width = width/4;
+            viewport.Height = height/4;
+            viewport.MaxZ = 1.0f;
 
             device.RenderState.CullMode = Cull.None;
 
@@ -670,7 +670,7 @@ namespace Echtzeitgrafik
             eh = highPassEffect.GetParameter(null, "hdrBuffer");
             highPassEffect.SetValue(eh, hdrTexture);
 
-            renderToQuarterScreen.BeginScene(highPassSurface, oldViewport);
+            renderToQuarterScreen.BeginScene(highPassSurface, viewport);
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
             highPassEffect.Begin(0);
@@ -938,9 +938,9 @@ namespace Echtzeitgrafik
                         switch (frame.Name)
                         {
                             case "skySphere": //sky-colour- and atmosphere-definition
-                                Matrix wvp2 = worldMatrix * viewProjMatrix;
+                                wvp = worldMatrix * viewProjMatrix;
                                 eh = skyEffect.GetParameterBySemantic(null, "WorldViewProjection");
-                                skyEffect.SetValue(eh, wvp2);
+                                skyEffect.SetValue(eh, wvp);
 
                                 Matrix viewInverse = viewMatrix;
                                 viewInverse.Invert();

@@ -69,10 +69,10 @@ namespace Echtzeitgrafik
         //gaussian blur of the bright parts: across into tempTexture, then down into bloomTexture
         private void postProcessBloom()
         {
-            Viewport oldViewport = new Viewport();
-            oldViewport.Width = width / 4;
-            oldViewport.Height = height / 4;
-            oldViewport.MaxZ = 1.0f;
+            Viewport viewport = new Viewport();
+            viewport.Width = width / 4;
+            viewport.Height = height / 4;
+            viewport.MaxZ = 1.0f;
 
             Microsoft.DirectX.Direct3D.Texture[] sources = { highPassTexture, tempTexture };
             Microsoft.DirectX.Direct3D.Surface[] targets = { tempSurface, bloomSurface };
@@ -107,7 +107,7 @@ namespace Echtzeitgrafik
                 eh = bloomEffect.GetParameter(null, "sampleWeights");
                 bloomEffect.SetValue(eh, sampleWeights);
 
-                renderToQuarterScreen.BeginScene(targets[pass], oldViewport);
+                renderToQuarterScreen.BeginScene(targets[pass], viewport);
                 device.Clear(ClearFlags.Target | ClearFlags.ZBuffer, System.Drawing.Color.Black, 1.0f, 0);
 
                 bloomEffect.Begin(0);
